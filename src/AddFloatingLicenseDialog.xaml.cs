@@ -336,7 +336,8 @@ namespace TelveLix.LicenseServer.AddLicense
       }
       catch (FileNotFoundException)
       {
-        //no file = no error.  just show the window
+        //no file = no error.  show the window with the empty-file placeholder
+        window.LicenseFileContents = null;
       }
       catch (Exception ex)
       {
