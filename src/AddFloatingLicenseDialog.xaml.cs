@@ -259,10 +259,9 @@ namespace TelveLix.LicenseServer.AddLicense
       dialog.InitialDirectory = string.Empty;
       dialog.FilterIndex = 0;
       dialog.Filter = "License (*.lic)|*.lic|Text files (*.txt)|*.txt|All files (*.*)|*.*";
-      bool? b = dialog.ShowDialog();
       // Only the first line of the file is taken, trimmed; an empty or missing first line is
       // treated as a read failure and reported through the same message box.
-      if (b.GetValueOrDefault() && b != null)
+      if (dialog.ShowDialog() == true)
       {
         try
         {
